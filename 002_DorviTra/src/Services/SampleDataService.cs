@@ -39,7 +39,7 @@ public static class SampleDataService
             Operates24Hours = true,
             CriticalAssets = "Production equipment; network rooms; hazardous material storage",
             ExistingSystems = "Card access; CCTV; intrusion alarm",
-            AssessmentScope = "Access Control; CCTV; Perimeter Security; Emergency Preparedness"
+            AssessmentScope = "Access Control; CCTV; Perimeter; Emergency Preparedness"
         };
         DatabaseService.SaveFacility(facility);
 

@@ -1,0 +1,7 @@
+namespace DorviTra.Models;
+
+public class KnowledgeTerm
+{
+    public string Category { get; set; } = "";
+    public string Term { get; set; } = "";
+}
