@@ -19,6 +19,7 @@ public abstract class IsolatedTest : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
         Environment.SetEnvironmentVariable("FIELDFINDINGS_LOCAL_TEST_MODE", "1");
         Environment.SetEnvironmentVariable("FIELDFINDINGS_LICENSE_ROOT", Path.Combine(Home, "Licensing"));
+        Environment.SetEnvironmentVariable("FIELDFINDINGS_ACTIVATION_URL", null);
     }
 
     public void Dispose()

@@ -1,6 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text.Json;
 using DorviTra.Services;
+using FieldFindings.LicenseServer;
 using FieldFindings.Licensing;
 
 namespace DorviTra.Tests;
@@ -68,5 +70,37 @@ public class LicenseServiceTests : IsolatedTest
     {
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             LicenseService.DeactivateOnlineAsync(ActivationKeyUtility.Generate(), "pat@example.com"));
+    }
+
+    [Fact]
+    public async Task ARefusalFromTheActivationServiceReachesTheCallerAndInstallsNothing()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        using var server = new RefusingActivationServer(address);
+        Environment.SetEnvironmentVariable("FIELDFINDINGS_ACTIVATION_URL", address);
+
+        Assert.True(LicenseService.IsOnlineActivationConfigured);
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() =>
+            LicenseService.ActivateOnlineAsync(ActivationKeyUtility.Generate(), "pat@example.com"));
+
+        Assert.Equal(RefusingActivationServer.ActivationRefused, error.Message);
+        Assert.False(File.Exists(LicenseService.LicenseFile));
+    }
+
+    [Theory]
+    [InlineData("http://activation.example.com/", "must use HTTPS")]
+    [InlineData("https://activation.invalid/", "not configured")]
+    public async Task AnActivationAddressThatIsNotSecureOrNotConfiguredIsRefusedBeforeSending(string address, string expected)
+    {
+        Environment.SetEnvironmentVariable("FIELDFINDINGS_ACTIVATION_URL", address);
+
+        Assert.False(LicenseService.IsOnlineActivationConfigured);
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            LicenseService.ActivateOnlineAsync(ActivationKeyUtility.Generate(), "pat@example.com"));
+
+        Assert.Contains(expected, error.Message);
     }
 }
