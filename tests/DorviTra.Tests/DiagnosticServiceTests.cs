@@ -25,7 +25,7 @@ public class DiagnosticServiceTests : IsolatedTest
     public void AStartupErrorGoesToTheFallbackWhenTheDataFolderCannotBeWritten()
     {
         Directory.CreateDirectory(AppPaths.Root);
-        File.WriteAllText(AppPaths.Logs, "a file where the Logs folder belongs");
+        File.WriteAllText(Path.GetDirectoryName(AppPaths.StartupErrorLog)!, "a file where the log folder belongs");
 
         var path = DiagnosticService.WriteStartupError(new InvalidOperationException("cannot start"));
         DiagnosticService.Log("SESSION", "never throws");

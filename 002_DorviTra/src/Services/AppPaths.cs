@@ -15,7 +15,7 @@ public static class AppPaths
 
     public static string Database => Path.Combine(Root, "fieldfindings.db");
     public static string Settings => Path.Combine(Root, "settings.json");
-    public static string Logs => Path.Combine(Root, "Logs");
+    private static string Logs => Path.Combine(Root, "Logs");
     public static string SecurityLog => Path.Combine(Logs, "security.log");
     public static string DiagnosticsLog => Path.Combine(Logs, "diagnostics.log");
     public static string StartupErrorLog => Path.Combine(Logs, "startup-error.txt");

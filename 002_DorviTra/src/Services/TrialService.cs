@@ -19,7 +19,7 @@ public sealed class TrialStatus
 /// </summary>
 public static class TrialService
 {
-    public const int TrialDays = 14;
+    private const int TrialDays = 14;
 
     public static string UserStateRoot => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
