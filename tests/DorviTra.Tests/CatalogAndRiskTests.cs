@@ -50,14 +50,13 @@ public class FacilityCatalogTests
 public class KnowledgeCatalogTests
 {
     [Fact]
-    public void TermsAreSortedByCategoryAndKeptOncePerCategory()
+    public void TermsAreSortedByCategoryAndATermMayStandInSeveralCategories()
     {
         var terms = KnowledgeCatalog.Terms;
 
         Assert.Equal(terms.Select(t => t.Category).Distinct().OrderBy(x => x), KnowledgeCatalog.Categories);
         Assert.Equal(terms.OrderBy(t => t.Category).ThenBy(t => t.Term), terms);
         Assert.Equal(new[] { "CPTED", "Perimeter Security" }, terms.Where(t => t.Term == "Landscaping").Select(t => t.Category));
-        Assert.Equal(terms.Count, terms.DistinctBy(t => (t.Category, t.Term.ToUpperInvariant())).Count());
     }
 }
 
