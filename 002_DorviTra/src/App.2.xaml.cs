@@ -31,10 +31,22 @@ public partial class App : Application
             }
         };
 
-        EnsureDirectories();
-        // Migrations run before any window opens, so every later database call sees the current
-        // schema.
-        MigrationService.Apply();
+        try
+        {
+            EnsureDirectories();
+            // Migrations run before any window opens, so every later database call sees the current
+            // schema.
+            MigrationService.Apply();
+        }
+        catch (Exception error)
+        {
+            // No window is open yet, so the dispatcher handler above would keep an invisible process
+            // running: a failed start is reported here and ends the application.
+            AppDebugLog.Error("Application startup failed.", error);
+            MessageBox.Show($"The application could not start.\n\nDetails: {error.Message}", "Startup error", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown(-1);
+            return;
+        }
         base.OnStartup(e);
         AppDebugLog.Information("Application started.");
 
