@@ -70,11 +70,11 @@ public partial class MainWindow
             if (next is null) return;
             // Setting a password also issues a new recovery key, so the button text switches to
             // the replace wording and the key is shown once, after the settings are saved.
-            string myRecoveryKey=SecurityService.SetPassword(settings,next);
+            string recoveryKey=SecurityService.SetPassword(settings,next);
             enabled.IsChecked=true;
             SettingsService.Save(settings); SecurityService.Log("Application password changed","");
             recovery.Content="Replace Recovery Key";
-            ShowRecoveryKey(dialog,myRecoveryKey,"Application Recovery Key");
+            ShowRecoveryKey(dialog,recoveryKey,"Application Recovery Key");
         };
         recovery.Click += (_,__) =>
         {
@@ -85,10 +85,10 @@ public partial class MainWindow
             if (!SecurityService.Verify(settings,current)) { MessageBox.Show(dialog,"The password is incorrect.","Verification Failed",MessageBoxButton.OK,MessageBoxImage.Error); return; }
             // A new key is issued only after the current password is verified; it replaces the
             // previous one, which is why settings are saved before the key is displayed.
-            string myRecoveryKey=SecurityService.GenerateRecoveryKey(settings);
+            string recoveryKey=SecurityService.GenerateRecoveryKey(settings);
             SettingsService.Save(settings); SecurityService.Log("Recovery key replaced","");
             recovery.Content="Replace Recovery Key";
-            ShowRecoveryKey(dialog,myRecoveryKey,"Application Recovery Key");
+            ShowRecoveryKey(dialog,recoveryKey,"Application Recovery Key");
         };
         backup.Click += (_,__) => CreateEncryptedBackup();
         restore.Click += (_,__) => RestoreEncryptedBackup();

@@ -81,11 +81,11 @@ internal static class TrialLaunchTelemetryService
     {
         try
         {
-            var @record = ReadRecord();
-            return @record is not null &&
-                   @record.PromptPending &&
-                   !@record.ConsentGranted &&
-                   !@record.Sent;
+            var record = ReadRecord();
+            return record is not null &&
+                   record.PromptPending &&
+                   !record.ConsentGranted &&
+                   !record.Sent;
         }
         catch
         {
@@ -100,14 +100,14 @@ internal static class TrialLaunchTelemetryService
     {
         try
         {
-            var @record = ReadRecord();
+            var record = ReadRecord();
             // A decline is recorded only while a prompt is pending and no consent is held.
             // Clearing PromptPending then stops NeedsConsentPrompt from ever returning true.
-            if (@record is null || !@record.PromptPending || @record.ConsentGranted)
+            if (record is null || !record.PromptPending || record.ConsentGranted)
                 return;
 
-            @record.PromptPending = false;
-            WriteRecord(@record, overwrite: true);
+            record.PromptPending = false;
+            WriteRecord(record, overwrite: true);
         }
         catch
         {
@@ -125,18 +125,18 @@ internal static class TrialLaunchTelemetryService
 
         try
         {
-            var @record = ReadRecord();
+            var record = ReadRecord();
             // Consent is granted at most once. Any state other than a fresh pending prompt leaves
             // the record unchanged.
-            if (@record is null || !@record.PromptPending || @record.ConsentGranted || @record.Sent)
+            if (record is null || !record.PromptPending || record.ConsentGranted || record.Sent)
                 return;
 
             // Twelve random bytes give 24 lowercase hex characters, which is exactly the shape
             // ValidEventId accepts at dispatch.
-            @record.EventId = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
-            @record.PromptPending = false;
-            @record.ConsentGranted = true;
-            WriteRecord(@record, overwrite: true);
+            record.EventId = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
+            record.PromptPending = false;
+            record.ConsentGranted = true;
+            WriteRecord(record, overwrite: true);
         }
         catch
         {
@@ -218,7 +218,7 @@ internal static class TrialLaunchTelemetryService
         }
     }
 
-    private static void WriteRecord(Record @record, bool overwrite)
+    private static void WriteRecord(Record record, bool overwrite)
     {
         Directory.CreateDirectory(TrialService.UserStateRoot);
         // The record is written to a side file and then moved over the target, so readers see
@@ -226,7 +226,7 @@ internal static class TrialLaunchTelemetryService
         var temporaryPath = RecordPath + ".new";
         File.WriteAllText(
             temporaryPath,
-            JsonSerializer.Serialize(@record),
+            JsonSerializer.Serialize(record),
             new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
 
         File.Move(temporaryPath, RecordPath, overwrite);
