@@ -146,12 +146,12 @@ public static class EncryptedBackupService
         throw new IOException("The completed database snapshot could not be released for encryption.", lastException);
     }
 
-    private static void AddFile(ZipArchive a, string file, string entry) { if (File.Exists(file)) a.CreateEntryFromFile(file, entry, CompressionLevel.Optimal); }
+    private static void AddFile(ZipArchive archive, string file, string entry) { if (File.Exists(file)) archive.CreateEntryFromFile(file, entry, CompressionLevel.Optimal); }
     /// <summary>
     /// Entry names use forward slashes under the given prefix so Restore finds them under Evidence
     /// and FloorPlans folders.
     /// </summary>
-    private static void AddDirectory(ZipArchive a, string dir, string prefix) { if (!Directory.Exists(dir)) return; foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) a.CreateEntryFromFile(f, prefix + "/" + Path.GetRelativePath(dir, f).Replace('\\', '/'), CompressionLevel.Optimal); }
+    private static void AddDirectory(ZipArchive archive, string dir, string prefix) { if (!Directory.Exists(dir)) return; foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) archive.CreateEntryFromFile(f, prefix + "/" + Path.GetRelativePath(dir, f).Replace('\\', '/'), CompressionLevel.Optimal); }
     /// <summary>
     /// Merges into dst, overwriting same-named files; files only present in dst are kept.
     /// </summary>
